@@ -60,5 +60,36 @@ namespace Iso9660.Tests
       File.Delete(_image);
       Assert.Equal(-1, iso.MakeIsoFromCD(_drive, _output));
     }
+
+    [Fact]
+    public void StopDeletesThePartialImage()
+    {
+      SetDiscSize(1L << 30);
+      for (int i = 0; i < 3; i++) // Stop may come before the copy has opened its streams
+      {
+        var iso = new Iso9660();
+        string message = null;
+        iso.OnMessage += e => message = e.ErrorMessage;
+        Assert.Equal(1, iso.MakeIsoFromCD(_drive, _output));
+        iso.Stop();
+        Assert.False(File.Exists(_output));
+        Assert.Equal("Création de l'image annulée", message);
+      }
+    }
+
+    [Fact]
+    public void AFailedCopyTellsAndFinishes()
+    {
+      SetDiscSize(2048);
+      var iso = new Iso9660();
+      string message = null;
+      var finished = new ManualResetEvent(false);
+      iso.OnMessage += e => message = e.ErrorMessage;
+      iso.OnFinish += e => finished.Set();
+
+      Assert.Equal(1, iso.MakeIsoFromCD(_drive, Path.Combine(_output + ".missing", "disc.iso")));
+      Assert.True(finished.WaitOne(30000));
+      Assert.StartsWith("Erreur pendant la création de l'image", message);
+    }
   }
 }

@@ -51,22 +51,23 @@ namespace Iso9660
     // Examine if it's possible to create an ISO
     public int MakeIsoFromCD(string source, string output)
     {
+      if (output != "")
+        _output = output;
+
       if (new DriveInfo(source).DriveType != DriveType.CDRom)
         return (int)MakeIsoFromCDExceptions.NotACdDrive;
 
       _cdsize = CDLenght(source);
 
-      long avlsize = new DriveInfo(Path.GetPathRoot(output)).AvailableFreeSpace;
+      long avlsize = new DriveInfo(Path.GetPathRoot(_output)).AvailableFreeSpace;
       if (avlsize <= _cdsize)
         return (int)MakeIsoFromCDExceptions.FreeSpaceOnDisk;
 
-      if (!IsNTFS(output))
+      if (!IsNTFS(_output))
         if (_cdsize >= FAT32_LIMIT)
           return (int)MakeIsoFromCDExceptions.FllAtNTFS;
 
       _hdev = NativeMethods.CreateFileR(source);
-      if (output != "")
-        _output = output;
 
       if (_hdev.IsClosed | _hdev.IsInvalid)
         return (int)MakeIsoFromCDExceptions.CannotOpenFile;
@@ -83,6 +84,7 @@ namespace Iso9660
       try
       {
         _thIso.Abort(); // http://msdn.microsoft.com/en-us/library/fb4aw7b8(v=vs.85).aspx
+        _thIso.Join();
         CloseAll();
         if (File.Exists(_output))
           File.Delete(_output);
@@ -146,8 +148,8 @@ namespace Iso9660
 
     private void CloseAll()
     {
-      _fsr.Close();
-      _fsw.Close();
+      _fsr?.Close();
+      _fsw?.Close();
       _hdev.Close();
       _hdev.Dispose();
     }
