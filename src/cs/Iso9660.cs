@@ -29,7 +29,7 @@ namespace Iso9660
     private FileStream _fsw;
     private SafeFileHandle _hdev;
 
-    // piece for user
+    // Events for user
     public event Iso9660EventHandler OnProgress;
 
     public event Iso9660EventHandler OnMessage;
